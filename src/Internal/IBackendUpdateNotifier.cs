@@ -1,0 +1,19 @@
+using System.Net.Sockets;
+using System.Threading.Tasks;
+
+namespace Amazon.DAX.Internal
+{
+    /// <summary>
+    /// Receives backend additions and removals, in both blocking and task-based forms.
+    /// </summary>
+    internal interface IBackendUpdateNotifier
+    {
+        void AddBackend(Backend backend);
+
+        Task AddBackendAsync(Backend backend);
+
+        void RemoveBackend(Backend backend);
+
+        Task RemoveBackendAsync(Backend backend);
+    }
+}
