@@ -95,6 +95,12 @@ namespace Amazon.DAX
         public TimeSpan ConnectTimeout { set; get; }
 
         /// <summary>
+        /// If set to true, the cluster routes through the fail-open route manager instead of the
+        /// legacy one.
+        /// </summary>
+        public bool RouteManagerEnabled { set; get; }
+
+        /// <summary>
         /// An optional enum specifying the IP address version for node discovery.
         /// </summary>
         public IpDiscovery? IpDiscovery { get; set; }

@@ -16,7 +16,7 @@ namespace Amazon.DAX.Internal
     /**
 	 * Cluster abstracts the backend set of nodes that are part of a DAX cluster. This class is thread-safe.
 	 */
-    internal sealed class Cluster : ICluster, ISourceCluster, IBackendUpdateNotifier, IDisposable
+    internal sealed partial class Cluster : ICluster, ISourceCluster, IBackendUpdateNotifier, IDisposable
     {
         #region Constants and Fields
 

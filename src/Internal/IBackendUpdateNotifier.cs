@@ -1,4 +1,5 @@
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace Amazon.DAX.Internal
@@ -10,10 +11,10 @@ namespace Amazon.DAX.Internal
     {
         void AddBackend(Backend backend);
 
-        Task AddBackendAsync(Backend backend);
+        Task AddBackendAsync(Backend backend, CancellationToken cancellationToken);
 
         void RemoveBackend(Backend backend);
 
-        Task RemoveBackendAsync(Backend backend);
+        Task RemoveBackendAsync(Backend backend, CancellationToken cancellationToken);
     }
 }

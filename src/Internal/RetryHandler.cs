@@ -150,6 +150,14 @@ namespace Amazon.DAX.Internal
         }
 
         /// <summary>
+        /// The form the client's async calls use; the operation captures its own token.
+        /// </summary>
+        public System.Threading.Tasks.Task<TRes> RunRequestWithRetriesAsync<TRes>(Func<IDaxClient, System.Threading.Tasks.Task<TRes>> operation)
+        {
+            return RunRequestWithRetriesAsync((client, cancellationToken) => operation(client), System.Threading.CancellationToken.None);
+        }
+
+        /// <summary>
         /// Runs the same loop as RunRequestWithRetries with the same retry count and
         /// classification. It uses the async hooks, passes the token to the operation and to both
         /// waits, and checks the token at the start of each pass.

@@ -84,13 +84,13 @@ namespace Amazon.DAX.Internal
             switch (type)
             {
                 case ExpressionType.Projection:
-                    return parser.projection();
+                    return parser.projection_();
                 case ExpressionType.Condition:
                 case ExpressionType.KeyCondition:
                 case ExpressionType.Filter:
-                    return parser.condition();
+                    return parser.condition_();
                 case ExpressionType.Update:
-                    return parser.update();
+                    return parser.update_();
             }
             throw new ArgumentException("Unknown expression type " + type.ToString());
         }

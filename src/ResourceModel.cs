@@ -1,0 +1,3 @@
+namespace Amazon.DAX.ResourceModel
+{
+}
