@@ -17,12 +17,14 @@ namespace Amazon.DAX.Tests
         {
             Cluster = new StandInCluster(0, 3, null);
             Cluster.Start();
-            Client = NewClient(0);
+            _client = new Lazy<ClusterDaxClient>(() => NewClient(0));
         }
+
+        private readonly Lazy<ClusterDaxClient> _client;
 
         public StandInCluster Cluster { get; }
 
-        public ClusterDaxClient Client { get; }
+        public ClusterDaxClient Client => _client.Value;
 
         public ClusterDaxClient NewClient(int discoveryNode, IpDiscovery? ipDiscovery = null)
         {
@@ -40,7 +42,10 @@ namespace Amazon.DAX.Tests
 
         public void Dispose()
         {
-            Client.Dispose();
+            if (_client.IsValueCreated)
+            {
+                Client.Dispose();
+            }
             Cluster.Dispose();
         }
 

@@ -1,0 +1,79 @@
+using System;
+using System.Diagnostics;
+using System.Threading;
+using System.Threading.Tasks;
+using Amazon.DynamoDBv2;
+using Amazon.DynamoDBv2.Model;
+using Xunit;
+using static Amazon.DAX.Tests.StandIn;
+
+namespace Amazon.DAX.Tests
+{
+    /// <summary>
+    /// Discovery, failover and closing, each on a stand-in cluster of its own.
+    /// </summary>
+    public class ClusterTests
+    {
+        private static PutItemRequest Put(string title) => new PutItemRequest { TableName = "Music", Item = Item("Artist", S("Failover"), "SongTitle", S(title)) };
+
+        private static GetItemRequest Get(string title) => new GetItemRequest { TableName = "Music", Key = Item("Artist", S("Failover"), "SongTitle", S(title)) };
+
+        [Fact]
+        public async Task ReadsAndWritesGoOnThroughTheOtherNodesWhenTheLeaderStops()
+        {
+            using (var standIn = new StandIn())
+            using (var client = standIn.NewClient(2))
+            {
+                client.PutItem(Put("Before"));
+
+                standIn.Cluster.StopNode(0);
+
+                for (var i = 0; i < 10; i++)
+                {
+                    Assert.NotNull(client.GetItem(Get("Before")).Item);
+                }
+                // A write cut off on the stopped leader may have been applied, so it is reported
+                // rather than retried; the writes after it go to the new leader.
+                var cutOff = Record.Exception(() => client.PutItem(Put("Cut off")));
+                Assert.True(cutOff == null || cutOff is AmazonDynamoDBException, cutOff?.ToString());
+                await client.PutItemAsync(Put("After"));
+                Assert.NotNull((await client.GetItemAsync(Get("After"))).Item);
+            }
+        }
+
+        [Fact]
+        public void DisposeClosesTheConnectionsOfTheCluster()
+        {
+            using (var standIn = new StandIn())
+            {
+                var client = standIn.NewClient(1);
+                client.PutItem(Put("Open"));
+                Assert.True(standIn.Cluster.OpenConnections >= standIn.Cluster.Ports.Length);
+
+                client.Dispose();
+
+                var watch = Stopwatch.StartNew();
+                while (standIn.Cluster.OpenConnections > 0 && watch.Elapsed < TimeSpan.FromSeconds(5))
+                {
+                    Thread.Sleep(50);
+                }
+                Assert.Equal(0, standIn.Cluster.OpenConnections);
+            }
+        }
+
+        [Fact]
+        public void DiscoveryOnlyKeepsNodesOfTheConfiguredAddressFamily()
+        {
+            using (var standIn = new StandIn())
+            {
+                var error = Assert.Throws<ArgumentException>(() => standIn.NewClient(0, IpDiscovery.IPV6));
+                Assert.Contains("IpDiscovery does not match", error.Message);
+
+                using (var client = standIn.NewClient(0, IpDiscovery.IPV4))
+                {
+                    client.PutItem(Put("IPv4"));
+                }
+            }
+        }
+    }
+}
