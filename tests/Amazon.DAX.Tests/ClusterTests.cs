@@ -18,26 +18,32 @@ namespace Amazon.DAX.Tests
 
         private static GetItemRequest Get(string title) => new GetItemRequest { TableName = "Music", Key = Item("Artist", S("Failover"), "SongTitle", S(title)) };
 
-        [Fact]
-        public async Task ReadsAndWritesGoOnThroughTheOtherNodesWhenTheLeaderStops()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public async Task ReadsAndWritesGoOnThroughTheOtherNodesWhenTheLeaderStops(bool routeManagerEnabled)
         {
             using (var standIn = new StandIn())
-            using (var client = standIn.NewClient(2))
             {
-                client.PutItem(Put("Before"));
-
-                standIn.Cluster.StopNode(0);
-
-                for (var i = 0; i < 10; i++)
+                var config = standIn.Config(2);
+                config.RouteManagerEnabled = routeManagerEnabled;
+                using (var client = new ClusterDaxClient(config))
                 {
-                    Assert.NotNull(client.GetItem(Get("Before")).Item);
+                    client.PutItem(Put("Before"));
+
+                    standIn.Cluster.StopNode(0);
+
+                    for (var i = 0; i < 10; i++)
+                    {
+                        Assert.NotNull(client.GetItem(Get("Before")).Item);
+                    }
+                    // A write cut off on the stopped leader may have been applied, so it is reported
+                    // rather than retried; the writes after it go to the new leader.
+                    var cutOff = Record.Exception(() => client.PutItem(Put("Cut off")));
+                    Assert.True(cutOff == null || cutOff is AmazonDynamoDBException, cutOff?.ToString());
+                    await client.PutItemAsync(Put("After"));
+                    Assert.NotNull((await client.GetItemAsync(Get("After"))).Item);
                 }
-                // A write cut off on the stopped leader may have been applied, so it is reported
-                // rather than retried; the writes after it go to the new leader.
-                var cutOff = Record.Exception(() => client.PutItem(Put("Cut off")));
-                Assert.True(cutOff == null || cutOff is AmazonDynamoDBException, cutOff?.ToString());
-                await client.PutItemAsync(Put("After"));
-                Assert.NotNull((await client.GetItemAsync(Get("After"))).Item);
             }
         }
 
