@@ -36,7 +36,7 @@ namespace Amazon.DAX.Internal
         /// </summary>
         private long _readPos;
         /// <summary>
-        /// Total bytes held, written or received; it is not reset by ResetBuffers.
+        /// Total bytes held, written or received; ResetBuffers sets it back to 0.
         /// </summary>
         private long _length;
         private StreamMode _streamMode = StreamMode.Write;
@@ -398,8 +398,7 @@ namespace Amazon.DAX.Internal
 
         public byte[] ToArray()
         {
-            // Assumes _length matches the bytes held; after a Flush the blocks are cleared while
-            // _length is kept.
+            // Assumes _length matches the bytes held.
             byte[] rBytes = new byte[_length];
 
             int offset = 0;
@@ -425,6 +424,7 @@ namespace Amazon.DAX.Internal
             _buffers.Clear();
             _writePos = 0;
             _readPos = 0;
+            _length = 0;
         }
     }
 }

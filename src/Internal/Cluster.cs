@@ -977,11 +977,12 @@ namespace Amazon.DAX.Internal
         /// </summary>
         public void Dispose()
         {
-            _reapTokenSource?.Cancel();
+            // After Close the token sources are already cancelled and disposed.
+            if (!_closed) _reapTokenSource?.Cancel();
             _reapTokenSource?.Dispose();
             _routesWaitEvent?.Dispose();
             _refreshSem.Dispose();
-            _refreshTokenSource.Cancel();
+            if (!_closed) _refreshTokenSource.Cancel();
             _refreshTokenSource.Dispose();
         }
 

@@ -144,10 +144,11 @@ namespace Amazon.DAX.Internal
                     }
 
                     // Monitor.Wait releases the lock so SetNewLeader can enter and pulse. False
-                    // means no pulse came within one full window, so the caller returns without a
-                    // new leader. After a pulse the lock is reacquired and the loop re-checks the
-                    // fresh ID, the elapsed time and the generation.
-                    if (!Monitor.Wait(_lockObject, _maxRetryDelayTime))
+                    // means no pulse came within what is left of the window, so the caller returns
+                    // without a new leader. After a pulse the lock is reacquired and the loop
+                    // re-checks the fresh ID, the elapsed time and the generation.
+                    var remainingDelayTime = _maxRetryDelayTime - (DateTime.UtcNow - startTime);
+                    if (remainingDelayTime <= TimeSpan.Zero || !Monitor.Wait(_lockObject, remainingDelayTime))
                     {
                         return;
                     }
@@ -178,6 +179,7 @@ namespace Amazon.DAX.Internal
             }
 
             var startTime = DateTime.UtcNow;
+            int arrivalGeneration = _generation;
 
             while (true)
             {
@@ -187,13 +189,11 @@ namespace Amazon.DAX.Internal
 
                 Task waitSignal;
                 Task delayTask;
-                int arrivalGeneration;
 
                 lock (_lockObject)
                 {
-                    // Unlike the blocking path, the generation is re-read on every pass, after
-                    // each wake-up.
-                    arrivalGeneration = _generation;
+                    // As on the blocking path, the generation is captured once for the whole call;
+                    // the leader ID is re-read after each wake-up.
                     localLeaderSessionId = _leaderSessionId;
 
                     if (!ShouldContinueWaiting(startTime, localLeaderSessionId, leaderSessionId, arrivalGeneration))

@@ -971,7 +971,8 @@ namespace Amazon.DAX.Internal
             }
             catch (Exception ex)
             {
-                Logger.Debug(ex, "Exception caught while reading client version", ex.Message);
+                // Runs while the static fields are set up, before the Logger field is assigned.
+                Logger.GetLogger(typeof(DaxClient)).Debug(ex, "Exception caught while reading client version", ex.Message);
                 return "Unknown";
             }
         }

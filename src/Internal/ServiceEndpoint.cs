@@ -88,8 +88,8 @@ namespace Amazon.DAX.Internal
             ulong hostId = (ulong)this.NodeId;
             ulong leaderSessionId = (ulong)this.LeaderSessionId;
             int hashCode = (int)(hostId ^ (hostId >> 32));
-            // Equals ignores case for HostName and Zone, but these hashes are case-sensitive.
-            hashCode = (31 * hashCode) + (this.HostName == null ? 0 : this.HostName.GetHashCode());
+            // HostName and Zone hash ignoring case, as Equals compares them.
+            hashCode = (31 * hashCode) + (this.HostName == null ? 0 : System.StringComparer.OrdinalIgnoreCase.GetHashCode(this.HostName));
             if (this.Address != null)
             {
                 foreach (byte b in this.Address)
@@ -99,7 +99,7 @@ namespace Amazon.DAX.Internal
             }
             hashCode = (31 * hashCode) + this.Port;
             hashCode = (31 * hashCode) + this.HostRole.GetHashCode();
-            hashCode = (31 * hashCode) + (this.Zone == null ? 0 : this.Zone.GetHashCode());
+            hashCode = (31 * hashCode) + (this.Zone == null ? 0 : System.StringComparer.OrdinalIgnoreCase.GetHashCode(this.Zone));
             hashCode = (31 * hashCode) + (int)(leaderSessionId ^ (leaderSessionId >> 32));
             return hashCode;
         }

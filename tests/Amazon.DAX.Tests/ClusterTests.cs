@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
+using Amazon.DAX.Internal;
 using Amazon.DynamoDBv2;
 using Amazon.DynamoDBv2.Model;
 using Xunit;
@@ -64,6 +65,14 @@ namespace Amazon.DAX.Tests
                     Thread.Sleep(50);
                 }
                 Assert.Equal(0, standIn.Cluster.OpenConnections);
+
+                // Closed first, as the client closes it, then disposed.
+                var config = standIn.Config(1);
+                var cluster = new Cluster(config, new Source(config.ClusterDiscoveryEndpoints, new DnsService()),
+                    new DaxConnector(new TcpClientTubeFactory(config.HealthCheckTimeout), int.MaxValue), new RouterFactory());
+                ((ICluster)cluster).Start();
+                ((ICluster)cluster).Close();
+                cluster.Dispose();
             }
         }
 

@@ -140,6 +140,22 @@ namespace Amazon.DAX.Tests
         }
 
         [Fact]
+        public async Task HealthGateWaitsNoLongerThanItsWindowAndEndsBothWaitsOnARepeatedLeader()
+        {
+            var gate = new ClusterHealthGate(TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(1));
+            gate.SetNewLeader(5);
+            var watch = Stopwatch.StartNew();
+            gate.WaitForNewLeader(() => { Thread.Sleep(700); gate.SetNewLeader(0); }, 5);
+            Assert.InRange(watch.ElapsedMilliseconds, 900, 1400);
+
+            gate = new ClusterHealthGate(TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(3));
+            gate.SetNewLeader(5);
+            watch.Restart();
+            await gate.WaitForNewLeaderAsync(async () => { await Task.Delay(100); gate.SetNewLeader(5); }, 5, CancellationToken.None);
+            Assert.InRange(watch.ElapsedMilliseconds, 0, 1500);
+        }
+
+        [Fact]
         public void ConditionsBindNotThenAndThenOrAndRejectTrailingText()
         {
             var values = new Dictionary<string, AttributeValue> { [":v"] = new AttributeValue { N = "1" } };

@@ -98,6 +98,31 @@ namespace Amazon.DAX.Tests
         }
 
         [Fact]
+        public void BufferStreamReadsOnlyTheReplyAfterItsRequestWasFlushed()
+        {
+            var port = ((IPEndPoint)_listener.LocalEndpoint).Port;
+            using (var client = new TcpClient())
+            {
+                client.Connect(IPAddress.Loopback, port);
+                var server = NextServerStream();
+                using (var stream = new BufferStream(client.GetStream()))
+                {
+                    stream.Write(new byte[] { 1, 2, 3 }, 0, 3);
+                    stream.Flush();
+                    Assert.Equal(3, server.Read(new byte[3], 0, 3));
+                    server.Write(new byte[] { 9, 8 }, 0, 2);
+                    server.Close();
+
+                    stream.InitRead();
+                    var reply = new byte[2];
+                    Assert.Equal(2, stream.Read(reply, 0, 2));
+                    Assert.Equal(new byte[] { 9, 8 }, reply);
+                    Assert.Throws<MalformedResultException>(() => stream.Read(new byte[3], 0, 3));
+                }
+            }
+        }
+
+        [Fact]
         public async Task AuthIsWrittenBeforeTheFirstRequestAndAgainAfterInvalidateAuth()
         {
             using (var pool = NewPool())
