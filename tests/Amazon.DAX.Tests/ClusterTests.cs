@@ -53,17 +53,24 @@ namespace Amazon.DAX.Tests
         {
             using (var standIn = new StandIn())
             {
+                // The nodes other than the one written to are connected in the background.
+                void WaitFor(Func<bool> done)
+                {
+                    var watch = Stopwatch.StartNew();
+                    while (!done() && watch.Elapsed < TimeSpan.FromSeconds(5))
+                    {
+                        Thread.Sleep(50);
+                    }
+                }
+
                 var client = standIn.NewClient(1);
                 client.PutItem(Put("Open"));
+                WaitFor(() => standIn.Cluster.OpenConnections >= standIn.Cluster.Ports.Length);
                 Assert.True(standIn.Cluster.OpenConnections >= standIn.Cluster.Ports.Length);
 
                 client.Dispose();
 
-                var watch = Stopwatch.StartNew();
-                while (standIn.Cluster.OpenConnections > 0 && watch.Elapsed < TimeSpan.FromSeconds(5))
-                {
-                    Thread.Sleep(50);
-                }
+                WaitFor(() => standIn.Cluster.OpenConnections == 0);
                 Assert.Equal(0, standIn.Cluster.OpenConnections);
 
                 // Closed first, as the client closes it, then disposed.

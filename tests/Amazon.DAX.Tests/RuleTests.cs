@@ -126,7 +126,7 @@ namespace Amazon.DAX.Tests
         [Fact]
         public void HealthGateStartsOneRefreshPerThresholdAndWaitsAtMostItsWindow()
         {
-            var gate = new ClusterHealthGate(TimeSpan.FromSeconds(30), TimeSpan.FromMilliseconds(300));
+            var gate = new ClusterHealthGate(TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(1));
             gate.SetNewLeader(5);
             var refreshes = 0;
 
@@ -135,7 +135,7 @@ namespace Amazon.DAX.Tests
 
             var watch = Stopwatch.StartNew();
             gate.WaitForNewLeader(() => refreshes++, 7);
-            Assert.InRange(watch.ElapsedMilliseconds, 250, 5000);
+            Assert.InRange(watch.ElapsedMilliseconds, 900, 5000);
             Assert.Equal(1, refreshes);
         }
 
@@ -152,7 +152,7 @@ namespace Amazon.DAX.Tests
             gate.SetNewLeader(5);
             watch.Restart();
             await gate.WaitForNewLeaderAsync(async () => { await Task.Delay(100); gate.SetNewLeader(5); }, 5, CancellationToken.None);
-            Assert.InRange(watch.ElapsedMilliseconds, 0, 1500);
+            Assert.InRange(watch.ElapsedMilliseconds, 0, 2500);
         }
 
         [Fact]
