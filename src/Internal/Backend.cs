@@ -135,8 +135,7 @@ namespace Amazon.DAX.Internal
         {
             if (MarkClosed())
             {
-                await _notifier.RemoveBackendAsync(this, cancellationToken).ConfigureAwait(false);
-                DisposeClient();
+                await StopAsync(cancellationToken).ConfigureAwait(false);
             }
         }
 
