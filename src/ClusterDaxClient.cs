@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Amazon.DAX.Internal;
-using Amazon.DAX.ResourceModel;
 using Amazon.Runtime.Internal.Util;
 using Amazon.DynamoDBv2;
 using Amazon.DynamoDBv2.DataModel;

@@ -1,3 +1,0 @@
-namespace Amazon.DAX.ResourceModel
-{
-}
