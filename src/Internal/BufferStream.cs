@@ -325,10 +325,10 @@ namespace Amazon.DAX.Internal
             do
             {
                 int available = AvailableSpace();
-                // Each read fills at most the room left in the tail, so UpdateAfterBufferFull can
+                // Each read fills at most the room left in the tail, so UpdateAfterRead can
                 // tell when the tail is full.
                 int count = _stream.Read(_tail, _writePos, available);
-                UpdateAfterBufferFull(available, count);
+                UpdateAfterRead(available, count);
             }
             while (_innerStream.DataAvailable);
         }
@@ -344,7 +344,7 @@ namespace Amazon.DAX.Internal
             {
                 int available = AvailableSpace();
                 int count = await _stream.ReadAsync(_tail, _writePos, available, cancellationToken).ConfigureAwait(false);
-                UpdateAfterBufferFull(available, count);
+                UpdateAfterRead(available, count);
             }
             while (_innerStream.DataAvailable);
         }
@@ -355,7 +355,7 @@ namespace Amazon.DAX.Internal
             _streamMode = StreamMode.Read;
         }
 
-        private void UpdateAfterBufferFull(int available, int readCount)
+        private void UpdateAfterRead(int available, int readCount)
         {
             // 0 means the peer closed or nothing arrived; nothing changes, which Read notices and
             // reports.

@@ -256,9 +256,7 @@ namespace Amazon.DAX.Internal
         /// </summary>
         IDaxClient ICluster.GetNextReplica(IDaxClient client)
         {
-            var router = _routeManager.GetReadClient(client);
-
-            return router;
+            return _routeManager.GetReadClient(client);
         }
 
         /// <summary>
@@ -266,9 +264,7 @@ namespace Amazon.DAX.Internal
         /// </summary>
         IDaxClient ICluster.GetNextLeader(IDaxClient client)
         {
-            var router = _routeManager.GetWriteClient(client);
-
-            return router;
+            return _routeManager.GetWriteClient(client);
         }
 
         /// <summary>

@@ -68,8 +68,8 @@ namespace Amazon.DAX.Internal
                     // control falls through to return the original.
                     if (codeSequence.Length > 2)
                     {
-                        int errorsEcondLevel = codeSequence[2];
-                        switch (errorsEcondLevel)
+                        int errorSecondLevel = codeSequence[2];
+                        switch (errorSecondLevel)
                         {
                             case ResourceNotFoundCode:
                                 // Only the message goes into these two exceptions; the request id,

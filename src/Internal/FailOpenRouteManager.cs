@@ -266,13 +266,13 @@ namespace Amazon.DAX.Internal
 
             if (!_pendingRemovals.TryAdd(client, 0))
             {
-                Logger.DebugFormat("[FailOpenRouteManager] Duplicate remove request suppressed for client={0}.", client);
+                Logger.DebugFormat($"{FailOpenLogPrefix} Duplicate remove request suppressed for client={{0}}.", client);
                 return;
             }
 
             try
             {
-                await OnFailure(client, totalBackends, isHealthCheckFailure).ConfigureAwait(false);
+                await OnFailureAsync(client, totalBackends, isHealthCheckFailure).ConfigureAwait(false);
             }
             finally
             {
@@ -323,7 +323,7 @@ namespace Amazon.DAX.Internal
         private void RebuildActiveRoutesLocked()
         {
             var activeLeaders = new List<IDaxClient>();
-            var allActive = new List<IDaxClient>(_allClients.Length);
+            var activeFollowers = new List<IDaxClient>(_allClients.Length);
 
             // For example, with all clients [A,B,C,D], leaders {A,C} and B excluded, the router
             // gets [A,C,D] with 2 leaders.
@@ -341,22 +341,22 @@ namespace Amazon.DAX.Internal
                 }
                 else
                 {
-                    allActive.Add(client);
+                    activeFollowers.Add(client);
                 }
             }
 
             // With no active clients the router is cleared rather than built empty, so client
             // selection throws IOException.
-            if (activeLeaders.Count + allActive.Count == 0)
+            if (activeLeaders.Count + activeFollowers.Count == 0)
             {
                 Volatile.Write(ref _router, null);
                 Logger.DebugFormat($"{FailOpenLogPrefix} RouteManager has no active clients remaining; router set to null.");
                 return;
             }
 
-            var activeSnapshot = new IDaxClient[activeLeaders.Count + allActive.Count];
+            var activeSnapshot = new IDaxClient[activeLeaders.Count + activeFollowers.Count];
             activeLeaders.CopyTo(activeSnapshot, 0);
-            allActive.CopyTo(activeSnapshot, activeLeaders.Count);
+            activeFollowers.CopyTo(activeSnapshot, activeLeaders.Count);
 
             foreach (var client in activeSnapshot)
             {
@@ -439,7 +439,7 @@ namespace Amazon.DAX.Internal
         /// the enabled and leader-protection checks. The probe-and-restore branch executes the probe
         /// asynchronously via <see cref="ProbeAndRestoreClientAsync"/>.
         /// </summary>
-        private async Task OnFailure(IDaxClient failedClient, int totalBackends, bool isHealthCheckFailure)
+        private async Task OnFailureAsync(IDaxClient failedClient, int totalBackends, bool isHealthCheckFailure)
         {
             // The outcome is recorded in these flags under the lock and logged only after release,
             // which keeps logging out of the locked section.

@@ -291,7 +291,7 @@ namespace Amazon.DAX.Internal
                 // Also retried is a client exception with a SocketException anywhere in its chain,
                 // or one whose inner exception is not a DaxServiceException; so any client
                 // exception that reaches the next check wraps a DaxServiceException.
-                if (IsSocketAccessDeniedException(cause) || !(cause.InnerException is DaxServiceException))
+                if (HasSocketExceptionInChain(cause) || !(cause.InnerException is DaxServiceException))
                 {
                     return true;
                 }
@@ -340,7 +340,7 @@ namespace Amazon.DAX.Internal
             return e.WaitForRecoveryBeforeRetrying;
         }
 
-        private static bool IsSocketAccessDeniedException(Exception ex)
+        private static bool HasSocketExceptionInChain(Exception ex)
         {
             // Walks the cause chain starting at ex itself and returns true at the first
             // SocketException of any error code, so a wrapped socket failure at any depth counts.
@@ -529,23 +529,23 @@ namespace Amazon.DAX.Internal
             // chain marks the client as failed.
             if (exception is System.IO.IOException ||
                 exception is MalformedResultException ||
-                IsSocketAccessDeniedException(exception))
+                HasSocketExceptionInChain(exception))
             {
                 return true;
             }
 
             // Check for a client exception that wraps an I/O or decoding failure
-            if (exception is AmazonClientException daxException)
+            if (exception is AmazonClientException clientException)
             {
                 // A client exception marks the client only when its immediate inner exception is
                 // one of these I/O, timeout, decoding, socket or CBOR errors; deeper nesting is
                 // not examined except for socket errors, which the check above already covers.
-                return daxException.InnerException is System.IO.IOException ||
-                       daxException.InnerException is TimeoutException ||
-                       daxException.InnerException is DecoderException ||
-                       daxException.InnerException is System.Net.Sockets.SocketException ||
-                       daxException.InnerException is PeterO.Cbor.CBORException ||
-                       daxException.InnerException is MalformedResultException;
+                return clientException.InnerException is System.IO.IOException ||
+                       clientException.InnerException is TimeoutException ||
+                       clientException.InnerException is DecoderException ||
+                       clientException.InnerException is System.Net.Sockets.SocketException ||
+                       clientException.InnerException is PeterO.Cbor.CBORException ||
+                       clientException.InnerException is MalformedResultException;
             }
 
             // All other failures leave the client's status unchanged.

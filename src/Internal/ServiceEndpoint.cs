@@ -64,19 +64,19 @@ namespace Amazon.DAX.Internal
             {
                 return false;
             }
-            ServiceEndpoint que = obj as ServiceEndpoint;
-            if (que == null)
+            ServiceEndpoint other = obj as ServiceEndpoint;
+            if (other == null)
             {
                 return false;
             }
             // Host name and zone compare ignoring case, and Address compares by content.
-            return this.NodeId == que.NodeId &&
-                this.Port == que.Port &&
-                string.Equals(this.HostName, que.HostName, System.StringComparison.OrdinalIgnoreCase) &&
-                this.HostRole == que.HostRole &&
-                string.Equals(this.Zone, que.Zone, System.StringComparison.OrdinalIgnoreCase) &&
-                this.LeaderSessionId == que.LeaderSessionId &&
-                (this.Address == que.Address || (this.Address != null && que.Address != null && System.Linq.Enumerable.SequenceEqual<byte>(this.Address, que.Address)));
+            return this.NodeId == other.NodeId &&
+                this.Port == other.Port &&
+                string.Equals(this.HostName, other.HostName, System.StringComparison.OrdinalIgnoreCase) &&
+                this.HostRole == other.HostRole &&
+                string.Equals(this.Zone, other.Zone, System.StringComparison.OrdinalIgnoreCase) &&
+                this.LeaderSessionId == other.LeaderSessionId &&
+                (this.Address == other.Address || (this.Address != null && other.Address != null && System.Linq.Enumerable.SequenceEqual<byte>(this.Address, other.Address)));
         }
 
         /// <summary>
@@ -85,9 +85,9 @@ namespace Amazon.DAX.Internal
         /// </summary>
         public override int GetHashCode()
         {
-            ulong hostId = (ulong)this.NodeId;
+            ulong nodeId = (ulong)this.NodeId;
             ulong leaderSessionId = (ulong)this.LeaderSessionId;
-            int hashCode = (int)(hostId ^ (hostId >> 32));
+            int hashCode = (int)(nodeId ^ (nodeId >> 32));
             // HostName and Zone hash ignoring case, as Equals compares them.
             hashCode = (31 * hashCode) + (this.HostName == null ? 0 : System.StringComparer.OrdinalIgnoreCase.GetHashCode(this.HostName));
             if (this.Address != null)

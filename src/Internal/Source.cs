@@ -188,11 +188,11 @@ namespace Amazon.DAX.Internal
                 {
                     try
                     {
-                        var client = await PullFrom(ipAddress, hostPort.Port, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-                        if (client != null && client.Count > 0)
+                        var serviceEndpointList = await PullFrom(ipAddress, hostPort.Port, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+                        if (serviceEndpointList != null && serviceEndpointList.Count > 0)
                         {
-                            client = FilterByIpDiscovery(client);
-                            return client;
+                            serviceEndpointList = FilterByIpDiscovery(serviceEndpointList);
+                            return serviceEndpointList;
                         }
                     }
                     catch (System.OperationCanceledException)
@@ -226,22 +226,22 @@ namespace Amazon.DAX.Internal
         }
 
         // pull cluster endpoints through a new client from the specified ip address
-        private async System.Threading.Tasks.Task<System.Collections.Generic.List<ServiceEndpoint>> PullFrom(System.Net.IPAddress ipAddress, int hostPort, System.Threading.CancellationToken cancellationToken)
+        private async System.Threading.Tasks.Task<System.Collections.Generic.List<ServiceEndpoint>> PullFrom(System.Net.IPAddress ipAddress, int port, System.Threading.CancellationToken cancellationToken)
         {
             // The client lives only for this call. The await stays inside the using block, so the
             // client is disposed after the endpoint request completes, whether it succeeds or
             // throws.
-            using (var client = Cluster.CreateClient(ipAddress, hostPort))
+            using (var client = Cluster.CreateClient(ipAddress, port))
             {
                 var endpoints = await client.EndpointsAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
                 return endpoints;
             }
         }
 
-        private System.Collections.Generic.List<ServiceEndpoint> PullFromSync(System.Net.IPAddress ipAddress, int hostPort)
+        private System.Collections.Generic.List<ServiceEndpoint> PullFromSync(System.Net.IPAddress ipAddress, int port)
         {
             // Does the same as PullFrom, but blocks and takes no token.
-            using (var client = Cluster.CreateClient(ipAddress, hostPort))
+            using (var client = Cluster.CreateClient(ipAddress, port))
             {
                 return client.Endpoints();
             }
