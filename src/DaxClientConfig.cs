@@ -191,8 +191,7 @@ namespace Amazon.DAX
         private void initializeConfig(string endpointUri, bool skipHostnameVerification, IpDiscovery? ipDiscovery = null)
         {
             var isSecure = false;
-            HostPort hostPort;
-            hostPort = HostPort.parseHostPort(endpointUri);
+            var hostPort = HostPort.parseHostPort(endpointUri);
 
             // Only the daxs scheme turns on TLS.
             if ("daxs".Equals(hostPort.Scheme))

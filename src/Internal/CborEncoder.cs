@@ -16,14 +16,12 @@ namespace Amazon.DAX.Internal
 
         public static void Encode(long value, Stream stream)
         {
-            CBORObject obj = CBORObject.FromObject(value);
-            obj.WriteTo(stream);
+            CBORObject.FromObject(value).WriteTo(stream);
         }
 
         public static void Encode(byte[] value, Stream stream)
         {
-            CBORObject obj = CBORObject.FromObject(value);
-            obj.WriteTo(stream);
+            CBORObject.FromObject(value).WriteTo(stream);
         }
 
         /// <summary>
@@ -36,20 +34,17 @@ namespace Amazon.DAX.Internal
 
         public static void Encode(string[] val, Stream stream)
         {
-            CBORObject array = CBORObject.FromObject(val);
-            array.WriteTo(stream);
+            CBORObject.FromObject(val).WriteTo(stream);
         }
 
         public static void Encode(bool value, Stream stream)
         {
-            CBORObject rVal = value ? CBORObject.True : CBORObject.False;
-            rVal.WriteTo(stream);
+            (value ? CBORObject.True : CBORObject.False).WriteTo(stream);
         }
 
         public static void Encode<K, V>(Dictionary<K, V> map, Stream stream)
         {
-            var val = CBORObject.FromObject(map);
-            val.WriteTo(stream);
+            CBORObject.FromObject(map).WriteTo(stream);
         }
 
         public static CBORObject Encode(String val)
@@ -73,7 +68,7 @@ namespace Amazon.DAX.Internal
         /// </summary>
         public static CBORObject Encode(List<string> val)
         {
-            return CBORObject.FromObjectAndTag(val, 3321);
+            return CBORObject.FromObjectAndTag(val, (int)DaxCborTypes.TAG_DDB_STRING_SET);
         }
 
         public static CBORObject Encode(List<MemoryStream> byteArrayList)
@@ -83,7 +78,7 @@ namespace Amazon.DAX.Internal
             {
                 rVal.Add(byteArray.ToArray());
             }
-            return (CBORObject.FromObjectAndTag(rVal, 3323));
+            return CBORObject.FromObjectAndTag(rVal, (int)DaxCborTypes.TAG_DDB_BINARY_SET);
         }
 
         private static readonly char[] DECIMAL_CHARS = ".eE".ToCharArray();
@@ -126,7 +121,7 @@ namespace Amazon.DAX.Internal
             {
                 rVal.Add(EncodeStringNumber(n));
             }
-            return (CBORObject.FromObjectAndTag(rVal, 3322));
+            return CBORObject.FromObjectAndTag(rVal, (int)DaxCborTypes.TAG_DDB_NUMBER_SET);
         }
     }
 }

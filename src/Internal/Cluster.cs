@@ -507,16 +507,14 @@ namespace Amazon.DAX.Internal
         /// </summary>
         private bool TryRemoveBackend(Backend backend)
         {
-            bool value;
-            if (!_aliveBackends.TryRemove(backend, out value))
+            if (!_aliveBackends.TryRemove(backend, out _))
             {
                 return false;
             }
 
             if (backend.Client != null)
             {
-                ITubePool pool;
-                _tubePools.TryRemove(backend.Client, out pool);
+                _tubePools.TryRemove(backend.Client, out _);
             }
 
             return true;
@@ -995,8 +993,7 @@ namespace Amazon.DAX.Internal
                 ? connectTimeout
                 : requestTimeout;
 
-            var currentTimeout = maxTimeout - (DateTime.UtcNow - startTime);
-            return currentTimeout;
+            return maxTimeout - (DateTime.UtcNow - startTime);
         }
 
         #endregion

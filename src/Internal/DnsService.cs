@@ -32,8 +32,7 @@ namespace Amazon.DAX.Internal
             // ConfigureAwait(false) lets the continuation run on a pool thread instead of the
             // caller's synchronization context. The array comes back as resolved, with no
             // filtering or ordering.
-            var ipaddrs = await Dns.GetHostAddressesAsync(hostName).ConfigureAwait(false);
-            return ipaddrs;
+            return await Dns.GetHostAddressesAsync(hostName).ConfigureAwait(false);
         }
     }
 }

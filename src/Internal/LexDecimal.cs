@@ -91,7 +91,7 @@ namespace Amazon.DAX.Internal
                     {
                         stream.WriteByte((byte)(0xFE ^ xorMask));
                     }
-                    EncodeIntBigEndian(((int)(exponent ^ xorMask) ^ -2147483648), stream);
+                    EncodeIntBigEndian((exponent ^ xorMask) ^ -2147483648, stream);
                 }
             }
 
@@ -245,8 +245,8 @@ namespace Amazon.DAX.Internal
                 case 0x81:
                 case 0xfe:
                     bias = 12;
-                    decodedExponent = (int)(DecodeIntBigEndian(src, srcOffset + 1) ^ xorMask);
-                    decodedExponent = (int)((decodedExponent ^ 0x80000000L));
+                    decodedExponent = DecodeIntBigEndian(src, srcOffset + 1) ^ xorMask;
+                    decodedExponent = (int)(decodedExponent ^ 0x80000000L);
                     srcOffset += 4;
                     srcOffset += 1;
                     break;
@@ -267,7 +267,7 @@ namespace Amazon.DAX.Internal
                     break;
             }
 
-            unscaledValue = (null);
+            unscaledValue = null;
             int totalDigits = 0;
             int byteCopy = 0;
             int bitsCopy = 0;

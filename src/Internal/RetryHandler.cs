@@ -268,22 +268,20 @@ namespace Amazon.DAX.Internal
         /// </summary>
         protected virtual bool Retryable(Exception ex)
         {
-            var cause = ex;
-
-            if (cause is ClientValidationException)
+            if (ex is ClientValidationException)
             {
                 return false;
             }
 
-            if (cause is System.IO.IOException)
+            if (ex is System.IO.IOException)
             {
                 return true;
             }
-            else if (cause is AmazonClientException)
+            else if (ex is AmazonClientException)
             {
                 // A client exception wrapping an I/O error or a timeout is retried.
-                if (cause.InnerException is System.IO.IOException || 
-                    cause.InnerException is TimeoutException)
+                if (ex.InnerException is System.IO.IOException || 
+                    ex.InnerException is TimeoutException)
                 {
                     return true;
                 }
@@ -291,19 +289,19 @@ namespace Amazon.DAX.Internal
                 // Also retried is a client exception with a SocketException anywhere in its chain,
                 // or one whose inner exception is not a DaxServiceException; so any client
                 // exception that reaches the next check wraps a DaxServiceException.
-                if (HasSocketExceptionInChain(cause) || !(cause.InnerException is DaxServiceException))
+                if (HasSocketExceptionInChain(ex) || !(ex.InnerException is DaxServiceException))
                 {
                     return true;
                 }
             }
 
 
-            if (cause is DaxServiceException || cause is AmazonClientException)
+            if (ex is DaxServiceException || ex is AmazonClientException)
             {
                 // The cast cannot fail here: a non-DAX cause at this point must be a client
                 // exception, and the check above has already returned for every client exception
                 // not wrapping a DaxServiceException.
-                var e = cause as DaxServiceException ?? (DaxServiceException)cause.InnerException;
+                var e = ex as DaxServiceException ?? (DaxServiceException)ex.InnerException;
                 // Retried when the server marked the error retryable. If the error carries a code,
                 // it is also retried when that code is the throttling code or the status is 503;
                 // with a null ErrorCode only the Retryable flag counts.
@@ -313,7 +311,7 @@ namespace Amazon.DAX.Internal
                 ));
             }
 
-            var svcException = cause as AmazonServiceException;
+            var svcException = ex as AmazonServiceException;
             if (svcException != null)
             {
                 // Among other service errors, only server errors, limit and throughput errors, 503

@@ -233,8 +233,7 @@ namespace Amazon.DAX.Internal
             // throws.
             using (var client = Cluster.CreateClient(ipAddress, port))
             {
-                var endpoints = await client.EndpointsAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-                return endpoints;
+                return await client.EndpointsAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
             }
         }
 

@@ -132,34 +132,32 @@ namespace Amazon.DAX.Internal
                 return true;
             }
 
+            var sx = ex as DaxServiceException;
+            if (sx != null)
             {
-                var sx = ex as DaxServiceException;
-                if (sx != null)
+                // A response decoding error or an I/O timeout reported for the command may occur
+                // after DynamoDB has already successfully processed the request.
+                if (sx.CodeSequence.SequenceEqual(ErrorCodeSequenceDynamoResponseDecoderException) || sx.CodeSequence.SequenceEqual(ErrorCodeSequenceIoTimeoutException))
                 {
-                    // A response decoding error or an I/O timeout reported for the command may occur
-                    // after DynamoDB has already successfully processed the request.
-                    if (sx.CodeSequence.SequenceEqual(ErrorCodeSequenceDynamoResponseDecoderException) || sx.CodeSequence.SequenceEqual(ErrorCodeSequenceIoTimeoutException))
-                    {
-                        //Treating this as ambiguous for write operations since there is a case where
-                        //DynamoDB has already successfully processed the request.
-                        return true;
-                    }
+                    //Treating this as ambiguous for write operations since there is a case where
+                    //DynamoDB has already successfully processed the request.
+                    return true;
                 }
+            }
 
-                var cx = ex as AmazonClientException;
-                if (cx != null)
+            var cx = ex as AmazonClientException;
+            if (cx != null)
+            {
+
+                // A client exception is ambiguous when the stream ended or a socket failed
+                // under it, or when it is itself a decoding or malformed-result error.
+                if (cx.InnerException is System.IO.EndOfStreamException || 
+                    cx.InnerException is System.Net.Sockets.SocketException ||
+                    cx is DecoderException || cx is MalformedResultException)
                 {
-
-                    // A client exception is ambiguous when the stream ended or a socket failed
-                    // under it, or when it is itself a decoding or malformed-result error.
-                    if (cx.InnerException is System.IO.EndOfStreamException || 
-                        cx.InnerException is System.Net.Sockets.SocketException ||
-                        cx is DecoderException || cx is MalformedResultException)
-                    {
-                        //Treating connection errors as ambiguous for write operations since there is a case where
-                        //DynamoDB has already successfully processed the request.
-                        return true;
-                    }
+                    //Treating connection errors as ambiguous for write operations since there is a case where
+                    //DynamoDB has already successfully processed the request.
+                    return true;
                 }
             }
 
