@@ -1403,8 +1403,8 @@ namespace Amazon.DAX.Internal
                 // callers can target this loop.
                 _runningFailOpenHealthCheckSessions[backendKey] = session;
 
-                var connectionAttemptCancellationTokenSource = new CancellationTokenSource();
-                _failOpenHealthCheckLoopCancellationSources[backendKey] = connectionAttemptCancellationTokenSource;
+                var loopCancellationTokenSource = new CancellationTokenSource();
+                _failOpenHealthCheckLoopCancellationSources[backendKey] = loopCancellationTokenSource;
 
                 // Counts consecutive failed probes; the first failure switches the wait from
                 // HealthCheckInterval to 500 ms.
@@ -1415,7 +1415,7 @@ namespace Amazon.DAX.Internal
                 using var loopLinkedCancellationSource =
                     CancellationTokenSource.CreateLinkedTokenSource(
                         cancellationToken,
-                        connectionAttemptCancellationTokenSource.Token);
+                        loopCancellationTokenSource.Token);
                 var loopCancellationToken = loopLinkedCancellationSource.Token;
 
                 while (!loopCancellationToken.IsCancellationRequested)
