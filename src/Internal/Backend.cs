@@ -104,6 +104,12 @@ namespace Amazon.DAX.Internal
             DisposeClient();
         }
 
+        private void Stop()
+        {
+            _notifier.RemoveBackend(this);
+            DisposeClient();
+        }
+
         /// <summary>
         /// Swaps in the replacement only while current is still the backend's client; the old
         /// client is disposed.
@@ -126,8 +132,7 @@ namespace Amazon.DAX.Internal
         {
             if (MarkClosed())
             {
-                _notifier.RemoveBackend(this);
-                DisposeClient();
+                Stop();
             }
         }
 
@@ -143,8 +148,7 @@ namespace Amazon.DAX.Internal
         {
             if (CountError())
             {
-                _notifier.RemoveBackend(this);
-                DisposeClient();
+                Stop();
             }
         }
 
